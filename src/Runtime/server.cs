@@ -760,5 +760,6 @@ public class Server : MonoBehaviour
 
     public static void ConsoleLog(string text)
     {
+        Console.WriteLine(text);
     }
 }
