@@ -49,6 +49,15 @@ public class ServerTests : IDisposable
         return Maths.WorldFloatToInt(position);
     }
 
+    // An entity in chunk (31, 31), as drops and spawned mobs are registered
+    Entity Register(int type, uint data, int health)
+    {
+        Entity entity = new Entity(mServer.GetNewUUID(), type, World(250), World(250), data, 0);
+        entity.health = health;
+        mServer.RegisterNewEntity(new Vector2Int(31, 31), entity);
+        return entity;
+    }
+
     static bool IsEffect(object message, int type, uint x, uint y)
     {
         return message is EntityMessage entity && entity.Type == type && entity.X == x && entity.Y == y;
@@ -149,6 +158,8 @@ public class ServerTests : IDisposable
         spawner.SpawnRad = 2.5f;
         spawner.SpawnerEntity = portal;
 
+        PlayerLoop.RunFrame(0.5f);
+        Assert.DoesNotContain(client.Drain(), m => m is EntityMessage { Type: 5 }); // not before SpawnTimer
         for (int i = 0; i < 3; i++)
         {
             PlayerLoop.RunFrame(1.01f);
@@ -167,5 +178,85 @@ public class ServerTests : IDisposable
         Assert.Contains(client.Drain(), m => IsEffect(m, 8, portal.X, portal.Y));
         Assert.Equal(0, portal.Type);
         Assert.Null(mServer.GetComponent<PortalSpawner>());
+    }
+
+    [Fact]
+    public void PlayersFightEntitiesAndPickUpLoot()
+    {
+        Client client = Connect();
+        client.Send(2, UUIDOf(client.Drain()), 1, (int)World(250), (int)World(250), 0, 0);
+        client.Send(5, 999, 1);
+        List<object> missed = client.Drain();
+        Assert.Single(missed, m => IsEffect(m, 4, World(250), World(250)));
+        Assert.DoesNotContain(missed, m => m is StatsMessage);
+
+        Entity spider = Register(3, 0, 12);
+        Entity armour = Register(6, 9, 0);
+        Entity weakerArmour = Register(6, 6, 0);
+        Entity sword = Register(6, 1, 0);
+        client.Send(5, armour.UUID, 0);
+        client.Send(5, weakerArmour.UUID, 0); // never lowers it
+        client.Send(5, spider.UUID, 0); // 25 less armour
+        client.Send(5, spider.UUID, 1); // 5: 12 to 7, still alive
+        Assert.Equal(new StatsMessage("Dick", 64, 9, 0, 0), client.Drain().OfType<StatsMessage>().Last());
+        Assert.Equal((0, 3), (weakerArmour.Type, spider.Type));
+
+        client.Send(5, sword.UUID, 0);
+        client.Send(5, spider.UUID, 1); // 5 + 2 x Sword: 7 to 0, killed
+        List<object> killed = client.Drain();
+        Assert.Equal(new StatsMessage("Dick", 64, 9, 1, 100), killed.OfType<StatsMessage>().Last());
+        Assert.Contains(killed, m => IsEffect(m, 7, spider.X, spider.Y));
+        Assert.Equal(0, spider.Type);
+    }
+
+    [Fact]
+    public void TheBossMarksStrikesAndCanBeKilled()
+    {
+        Client target = Connect(), dodger = Connect();
+        target.Send(2, UUIDOf(target.Drain()), 1, (int)World(260), (int)World(262), 0, 0);
+        int dodgerUUID = UUIDOf(dodger.Drain());
+        dodger.Send(2, dodgerUUID, 1, (int)World(270), (int)World(260), 0, 0);
+        target.Send(3, 32, 32, 0);
+        EntityMessage boss = target.Drain().OfType<EntityMessage>().Single(e => e.Type == 11);
+        Assert.Equal((World(260), World(260)), (boss.X, boss.Y));
+
+        List<object> marks = target.Drain();
+        Assert.Contains(marks, m => IsEffect(m, 12, World(260), World(262)));
+        Assert.Contains(marks, m => IsEffect(m, 12, World(270), World(260)));
+        dodger.Send(2, dodgerUUID, 1, (int)World(275), (int)World(260), 0, 0);
+        PlayerLoop.RunFrame(2.1f);
+        List<object> strike = target.Drain();
+        Assert.Contains(strike, m => IsEffect(m, 13, World(260), World(262)));
+        Assert.Equal(20, Assert.Single(strike.OfType<StatsMessage>()).Health); // 60 less armour
+        Assert.DoesNotContain(dodger.Drain(), m => m is StatsMessage);
+
+        target.Send(5, boss.UUID, 0); // 70 less armour
+        List<object> killed = new List<object>();
+        for (int hit = 1; hit <= 80; hit++) // 400 health, 5 a hit
+        {
+            target.Send(5, boss.UUID, 1);
+            if (hit % 20 == 0)
+            {
+                killed.AddRange(target.Drain());
+            }
+        }
+        Assert.Equal(new StatsMessage("Dick", -50, 0, 0, 200), killed.OfType<StatsMessage>().Last());
+        Assert.Equal(10, killed.Count(m => m is EntityMessage { Type: 7 }));
+    }
+
+    [Fact]
+    public void HealthRegeneratesUpTo100()
+    {
+        mServer.HeathIncreaseSpeed = 0.5f;
+        Client client = Connect();
+        client.Drain();
+
+        for (int i = 0; i < 20; i++)
+        {
+            PlayerLoop.RunFrame(0.6f);
+        }
+        Assert.Equal(Enumerable.Range(81, 20), client.Drain().OfType<StatsMessage>().Select(s => s.Health));
+        PlayerLoop.RunFrame(0.6f);
+        Assert.DoesNotContain(client.Drain(), m => m is StatsMessage);
     }
 }

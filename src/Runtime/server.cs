@@ -305,7 +305,7 @@ public class Server : MonoBehaviour
             boss.health = 400;
             boss.X = Maths.WorldFloatToInt(x * 8 + 4);
             boss.Y = Maths.WorldFloatToInt(y * 8 + 4);
-            mEntityChunks[chunkVec].Add(boss);
+            RegisterNewEntity(chunkVec, boss);
         }
 
         // Adds a path;
