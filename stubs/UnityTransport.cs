@@ -116,20 +116,24 @@ namespace Unity.Networking.Transport
             {
                 EndPoint from = new IPEndPoint(IPAddress.Any, 0);
                 int length = mSocket.ReceiveFrom(mBuffer, ref from);
+                if (length == 0)
+                {
+                    continue;
+                }
                 mPeersByAddress.TryGetValue(from, out Peer peer);
 
-                if (length > 0 && mBuffer[0] == Connect && peer == null && mListening)
+                if (mBuffer[0] == Connect && peer == null && mListening)
                 {
                     peer = new Peer { Connection = new NetworkConnection(++mLastId), Address = from };
                     mPeersByAddress.Add(from, peer);
                     mPeers.Add(peer.Connection, peer);
                     mAccepted.Enqueue(peer.Connection);
                 }
-                else if (length > 0 && mBuffer[0] == Data && peer != null)
+                else if (mBuffer[0] == Data && peer != null)
                 {
                     peer.Events.Enqueue((NetworkEvent.Type.Data, mBuffer[1..length]));
                 }
-                else if (length > 0 && mBuffer[0] == Disconnect && peer != null)
+                else if (mBuffer[0] == Disconnect && peer != null)
                 {
                     Drop(peer);
                 }
