@@ -141,6 +141,10 @@ public class ServerTests : IDisposable
         Assert.Equal(11, ((EntityMessage)bossChunk[1]).Type);
         client.Send(3, 32, 32, 1); // not a read: the entities only
         Assert.Equal(bossChunk.Skip(1), client.Drain());
+
+        client.Send(3, -1, 64, 0); // past the world's edge
+        ChunkMessage edge = Assert.Single(client.Drain().OfType<ChunkMessage>());
+        Assert.Equal((-1, 64), (edge.X, edge.Y));
     }
 
     [Fact]
@@ -242,6 +246,8 @@ public class ServerTests : IDisposable
         }
         Assert.Equal(new StatsMessage("Dick", -50, 0, 0, 200), killed.OfType<StatsMessage>().Last());
         Assert.Equal(10, killed.Count(m => m is EntityMessage { Type: 7 }));
+        PlayerLoop.RunFrame(2.1f);
+        Assert.DoesNotContain(target.Drain(), m => m is EntityMessage { Type: 12 }); // the dead boss marks no one
     }
 
     [Fact]

@@ -232,7 +232,8 @@ public class Server : MonoBehaviour
 
                 if (distDeltaX > 2 && distDeltaY > 2)
                 {
-                    if (heightMap[i + x * 8, j + y * 8] < averageHeightMap &&
+                    if (x >= 0 && x < 64 && y >= 0 && y < 64 &&
+                        heightMap[i + x * 8, j + y * 8] < averageHeightMap &&
                         UnityEngine.Random.Range(0, spawnEntityNormal) == 1)
                     {
 
@@ -706,6 +707,7 @@ public class Server : MonoBehaviour
                                                 float bossY = Maths.IntToWorldFloat(attackedEntity.Y);
 
                                                 attackedEntity.Type = 0;
+                                                bossMade = false;
 
                                                 for (int j = 0; j < 10; j++)
                                                 {
