@@ -321,8 +321,8 @@ public class Server : MonoBehaviour
 
             for (int i = 0; i < 360; i++)
             {
-                int newXLoc = (int)(Mathf.Sin(Mathf.Deg2Rad * i) * angle) + 256;
-                int newZLoc = (int)(Mathf.Cos(Mathf.Deg2Rad * i) * angle) + 256;
+                int newXLoc = (int)(Mathf.Sin(Mathf.Deg2Rad * i) * angle) + halfHeightMap;
+                int newZLoc = (int)(Mathf.Cos(Mathf.Deg2Rad * i) * angle) + halfHeightMap;
 
                 if (xGlobal <= newXLoc && xGlobalPlus > newXLoc)
                 {
