@@ -317,12 +317,12 @@ public class Server : MonoBehaviour
             int yGlobal = y * 8;
             int yGlobalPlus = yGlobal + 8;
 
-            float angle = 24;
+            float radius = 24;
 
             for (int i = 0; i < 360; i++)
             {
-                int newXLoc = (int)(Mathf.Sin(Mathf.Deg2Rad * i) * angle) + halfHeightMap;
-                int newZLoc = (int)(Mathf.Cos(Mathf.Deg2Rad * i) * angle) + halfHeightMap;
+                int newXLoc = (int)(Mathf.Sin(Mathf.Deg2Rad * i) * radius) + halfHeightMap;
+                int newZLoc = (int)(Mathf.Cos(Mathf.Deg2Rad * i) * radius) + halfHeightMap;
 
                 if (xGlobal <= newXLoc && xGlobalPlus > newXLoc)
                 {
